@@ -1,0 +1,9 @@
+namespace VisualSpectrumView
+{
+    public enum FFTColorScheme
+    {
+        eFFTSchemeMono,
+        eFFTSchemeBlueYellow,
+    }
+
+}
