@@ -27,6 +27,7 @@ namespace SpectrumViewExample
     {
         private VisualSpectrumView.VisualSpectrumView m_view = new VisualSpectrumView.VisualSpectrumView();
         private Label m_status = new Label();
+        private Label m_position = new Label();
         private string m_waveFile;
 
         public MainForm(string waveFile)
@@ -39,8 +40,10 @@ namespace SpectrumViewExample
             panel.AutoScroll = true;
             panel.Controls.Add(m_view);
             m_status.Dock = DockStyle.Bottom;
+            m_position.Dock = DockStyle.Bottom;
             Controls.Add(panel);
             Controls.Add(m_status);
+            Controls.Add(m_position);
 
             BirdDb species = new BirdDb();
             species.Birds.Add(new BirdInfo { Code = "BLBI", Name = "Blackbird" });
@@ -52,7 +55,7 @@ namespace SpectrumViewExample
 
             m_view.AnalyseInitEvent += (s, totalChunks) => m_status.Text = "Analysing " + totalChunks + " chunks";
             m_view.AnalyseEvent += (s, chunkId) => m_status.Text = "Analysing chunk " + chunkId;
-            m_view.MouseMoveEvent += (s, chunkId, binId) => m_status.Text = string.Format("{0}  {1:0} Hz", m_view.ChunkIdToTime(chunkId), binId * m_view.FreqHzPerBin());
+            m_view.MouseMoveEvent += (s, chunkId, binId) => m_position.Text = string.Format("{0}  {1:0} Hz", m_view.ChunkIdToTime(chunkId), binId * m_view.FreqHzPerBin());
             m_view.MouseClickEvent += (s, chunkId) =>
             {
                 if (chunkId >= 0)
