@@ -57,7 +57,7 @@ namespace VisualSpectrumView
 				}
 				m_waveFile = value;
 				Inited = true;
-				Window = m_window;
+				Window = m_window;		/* drops what was computed for another file */
 			}
 		}
 
