@@ -74,7 +74,16 @@ namespace SpectrumViewExample
 
         private void Open()
         {
-            m_view.WaveFile = m_waveFile;
+            try
+            {
+                m_view.WaveFile = m_waveFile;
+            }
+            catch (Exception ex)
+            {
+                /* the control rethrows what the reader throws; nothing is loaded */
+                MessageBox.Show("Can't open wave file: " + ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             m_view.SetWindow(1024);
             m_view.ProcessWithThread();
             string session = ReadWaveLibSession();
@@ -115,7 +124,7 @@ namespace SpectrumViewExample
 
         private void MainForm_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.KeyData == (Keys.Control | Keys.S))
+            if (e.KeyData == (Keys.Control | Keys.S) && m_view.WaveFile != null)
             {
                 bool saved = m_view.SaveData(Path.GetDirectoryName(m_waveFile), m_waveFile);
                 if (saved && m_view.WaveLibMode)
