@@ -54,6 +54,17 @@ namespace VisualSpectrumViewTests
                 PeriodSection section = again.View.PeriodSections.Single();
                 Assert.Equal(1, section.StartTimeSecond);
                 Assert.Equal(300, section.DurationSecond);
+
+                File.WriteAllText(Path.Combine(saved, "rec" + AppParam.BIRDTAG_EXT), "<ArrayOfBirdTag><BirdTag>");
+                Assert.False(again.View.LoadData(saved, wav));
+                /* another recording in the same view, with no work saved: nothing of the last one stays */
+                string other = Files.WriteWav(Path.Combine(saved, "other.wav"), 8000, 1024 * 80, 1000);
+                again.View.WaveFile = other;
+                again.View.SetWindow(1024);
+                again.View.ProcessWithThread();
+                again.View.LoadData(saved, other);
+                Assert.Empty(again.View.PeriodSections);
+                Assert.Empty(again.View.PeriodSectionShadows);
             });
         }
 

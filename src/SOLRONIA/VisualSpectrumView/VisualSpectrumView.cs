@@ -278,17 +278,17 @@ namespace VisualSpectrumView
 		public bool PeriodSectionDeserializeFromXml(string xmlFile)
 		{
 			Collection<PeriodSection> col = PeriodSectionLoadFromXml(xmlFile);
+			m_colPeriods.Clear();
 			if (col != null)
 			{
-				m_colPeriods.Clear();
 				foreach (PeriodSection ps in col)
 				{
 					m_colPeriods.Add(ps);
 				}
-				PeriodSectionBuildShadow();
-				PeriodSectionBuildTable();
-				PeriodSectionChangedEvent(this, false);
 			}
+			PeriodSectionBuildShadow();
+			PeriodSectionBuildTable();
+			PeriodSectionChangedEvent(this, false);
 			return col != null;
 		}
 
@@ -565,7 +565,7 @@ namespace VisualSpectrumView
 				fileReader = new StreamReader(xmlFile);
 				bt = (Collection<BirdTag>)xmlSer.Deserialize(fileReader);
 			}
-			catch
+			catch (FileNotFoundException)
 			{
 			}
 			finally
