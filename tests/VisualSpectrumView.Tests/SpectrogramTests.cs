@@ -25,6 +25,12 @@ namespace VisualSpectrumViewTests
                 byte[] chunk = view.GetChunk(20);
                 int strongest = Array.IndexOf(chunk, chunk.Max());
                 Assert.Equal((int)(1000 / view.FreqHzPerBin()), strongest);
+
+                view.SetWindow(256);
+                view.ProcessWithThread();
+                Assert.Equal(160, view.TotalChunks);
+                chunk = view.GetChunk(20);
+                Assert.Equal((int)(1000 / view.FreqHzPerBin()), Array.IndexOf(chunk, chunk.Max()));
             });
         }
 
@@ -129,6 +135,9 @@ namespace VisualSpectrumViewTests
                 Color dimmer = host.Paint().GetPixel(30, sineRow);
                 Assert.True(dimmer.R < sine.R);
                 Assert.Equal(255 - dimmer.R, dimmer.B);
+                /* bins quieter than the display's minimum are the darkest colour */
+                view.ChangeDispDbRange(200, 255);
+                Assert.Equal(Color.FromArgb(255, 0, 0, 255), host.Paint().GetPixel(30, sineRow - 300));
             });
         }
     }

@@ -2388,12 +2388,12 @@ namespace VisualSpectrumView
 
 		public void CreateLinearPlattes(int minVb, int maxVb)
 		{
-			byte[] byteIndexColors = new byte[m_fftWindowWidth / 2];
+			byte[] byteIndexColors = new byte[256];
 			double k = 255d / (maxVb - minVb);
 			for (int vb = 0; vb < 256; vb++)
 			{
 				double index = k * (vb - minVb);
-				byteIndexColors[vb] = index > 255 ? ((byte)255) : (byte)index;
+				byteIndexColors[vb] = index > 255 ? ((byte)255) : index < 0 ? ((byte)0) : (byte)index;
 			}
 			if (m_freqBrushes != null)
 			{
