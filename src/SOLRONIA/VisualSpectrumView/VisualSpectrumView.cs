@@ -298,9 +298,10 @@ namespace VisualSpectrumView
 			try
 			{
 				XmlSerializer xmlSer = new XmlSerializer(typeof(Collection<PeriodSection>));
-				TextWriter fileWriter = new StreamWriter(xmlFile);
-				xmlSer.Serialize(fileWriter, m_colPeriods);
-				fileWriter.Close();
+				using (TextWriter fileWriter = new StreamWriter(xmlFile))
+				{
+					xmlSer.Serialize(fileWriter, m_colPeriods);
+				}
 				ok = true;
 				PeriodSectionChangedEvent(this, false);
 			}
@@ -542,9 +543,10 @@ namespace VisualSpectrumView
 					colBirdTags.Add(bt);
 				}
 				XmlSerializer xmlSer = new XmlSerializer(typeof(Collection<BirdTag>));
-				TextWriter fileWriter = new StreamWriter(xmlFile);
-				xmlSer.Serialize(fileWriter, colBirdTags);
-				fileWriter.Close();
+				using (TextWriter fileWriter = new StreamWriter(xmlFile))
+				{
+					xmlSer.Serialize(fileWriter, colBirdTags);
+				}
 				ok = true;
 				TagChanged = false;
 			}
@@ -703,13 +705,15 @@ namespace VisualSpectrumView
         bool ReBuildWaveLib(string recordFileName)
         {
             bool ok = false;
+            WaveFileReader waveRd = null;
+            WaveFileWriter waveWr = null;
+            string tmpFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".wave");
             try
             {
-                WaveFileReader waveRd = new WaveFileReader(recordFileName);
+                waveRd = new WaveFileReader(recordFileName);
                 float waveSample;
                 WaveFormat wf = waveRd.WaveFormat;
-                string tmpFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".wave");
-                WaveFileWriter waveWr = new WaveFileWriter(tmpFile, wf);
+                waveWr = new WaveFileWriter(tmpFile, wf);
                 foreach (ExportWaveRecord record in m_waveLibSession.Records)
                 {
                     Collection<ExportWaveBirdTag> bl = new Collection<ExportWaveBirdTag>();
@@ -751,6 +755,22 @@ namespace VisualSpectrumView
             }
             catch (Exception ex)
             {
+                if (waveRd != null)
+                {
+                    waveRd.Close();
+                }
+                if (waveWr != null)
+                {
+                    try
+                    {
+                        waveWr.Close();
+                    }
+                    catch (IOException)
+                    {
+                        /* the write that failed, failing again: the message below tells it */
+                    }
+                    File.Delete(tmpFile);
+                }
                 MessageBox.Show("Failed to save changes to file: \"" + recordFileName + "\"\r\n\r\n" + ex.ToString(), "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return ok;
@@ -885,7 +905,10 @@ namespace VisualSpectrumView
 			newTag.Code = code;
 			newTag.Text = bi == null ? "C:" + code : bi.Name;
 			newTag.InitTag(r, PixelsPerChunk * ChunksPerSecond);
-			newTag.UpdateShape(this.CreateGraphics());
+			using (Graphics g = this.CreateGraphics())
+			{
+				newTag.UpdateShape(g);
+			}
 			m_tagList.AddLast(newTag);
 			TagSortTagList();
 			this.TagChanged = true;
@@ -2137,7 +2160,10 @@ namespace VisualSpectrumView
 							m_tagSelected.Code = bi.Code;
 							m_tagSelected.Text = bi.Name;
 							m_tagSelected.SetRate(PixelsPerChunk * ChunksPerSecond);
-							m_tagSelected.UpdateShape(this.CreateGraphics());
+							using (Graphics g = this.CreateGraphics())
+							{
+								m_tagSelected.UpdateShape(g);
+							}
 							Rectangle inv = m_tagSelected.GetOutRect();
 							this.Invalidate(inv);
 							if (dirty)
@@ -2307,7 +2333,7 @@ namespace VisualSpectrumView
 						break;
 					}
 				}
-				TagChangedEvent(this, anyMarked);
+				this.TagChanged = anyMarked;
 				this.Invalidate(m_tagSelected.GetOutRect());
 			}
 		}

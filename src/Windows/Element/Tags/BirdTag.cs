@@ -33,6 +33,7 @@ namespace VisualSpectrumView {
         private Rectangle m_dragRect;// resize region
         private Rectangle m_playRect;// play icon region
         private Rectangle m_vRect;  // viewing rect
+        private static Font m_textFont = new Font("Arial", 8, FontStyle.Bold); // label
 
         public void SetRate(double pixelPerSecond) {
             m_pixelPerSecond = pixelPerSecond;
@@ -78,7 +79,7 @@ namespace VisualSpectrumView {
             m_textRect.X = X0;
             m_textRect.Y = Y0;
             string sText = Text + " (88/88)";
-            SizeF f = g.MeasureString(sText, new Font("Arial", 8, FontStyle.Bold));
+            SizeF f = g.MeasureString(sText, m_textFont);
             m_textRect.Width = (int)(f.Width);
             m_textRect.Height = (int)(f.Height);
 

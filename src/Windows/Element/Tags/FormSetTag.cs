@@ -63,9 +63,9 @@ namespace VisualSpectrumView
                 else
                     listBoxBirds.SelectedItem = null;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                 
+                MessageBox.Show("Can't load the bird list: " + ex.Message, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             listBoxBirds.MouseDoubleClick += listBoxBirds_MouseDoubleClick;
         }
