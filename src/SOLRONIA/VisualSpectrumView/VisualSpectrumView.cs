@@ -218,7 +218,7 @@ namespace VisualSpectrumView
             double startTime = m_periodStartMarkChunkId / m_chunksPerSecond;
 			PeriodSection ps = new PeriodSection();
 			ps.StartTimeSecond = startTime;
-			ps.DurationSecond = 5 * 60;
+			ps.DurationSecond = PERIOD_WIDTH_SECONDS;
 			m_colPeriods.Add(ps);
 			PeriodSectionBuildShadow();
 			PeriodSectionBuildTable();
@@ -466,7 +466,7 @@ namespace VisualSpectrumView
 			m_fft.Window = window;
 			m_fftWindowWidth = window;
 			m_totalChunks = m_fft.TotalChunks;
-			this.Height = m_fftWindowWidth / 2 + 20 + 20;
+			this.Height = m_fftWindowWidth / 2 + TOP_MARGIN + BOTTOM_MARGIN;
 			this.Width = m_totalChunks * m_pixelsPerChunk;
             m_chunksPerSecond = m_fft.TotalChunks / m_fft.TotalTimeSeconds;				//Chunk time unit
 			TimeLineAdjustScale();
@@ -1314,8 +1314,8 @@ namespace VisualSpectrumView
 				{
 					TimeSpan ts = new TimeSpan(0, 0, seconds);
 					string timeStr = ts.ToString();
-					e.Graphics.DrawString(timeStr, m_timeTextFont, m_timeTextBrush, (float)(secondsX), (float)(this.Height - (timeStr.Length * 7 + 20 + 1)), m_timeTextFormat);
-					e.Graphics.DrawLine(m_timeLinePen, secondsX, 20, secondsX, this.Height - 20 - 1);
+					e.Graphics.DrawString(timeStr, m_timeTextFont, m_timeTextBrush, (float)(secondsX), (float)(this.Height - (timeStr.Length * 7 + BOTTOM_MARGIN + 1)), m_timeTextFormat);
+					e.Graphics.DrawLine(m_timeLinePen, secondsX, TOP_MARGIN, secondsX, this.Height - BOTTOM_MARGIN - 1);
 				}
 				seconds += m_timeLineIntervalSeconds;
 			}
@@ -1593,7 +1593,7 @@ namespace VisualSpectrumView
                     }
                     if (ClipWithin(e, xPos, m_pixelsPerChunk))
                     {
-                        int yPos = this.Height - 20/*SCROLLERHEIGHT*/ - 1;
+                        int yPos = this.Height - BOTTOM_MARGIN - 1;
                         SolidBrush[] freqBrushes = m_freqBrushes;
                         for (int freq_index = 0; freq_index < m_fftWindowWidth / 2 && yPos > 0; freq_index++, yPos--)
                         {
@@ -1621,8 +1621,8 @@ namespace VisualSpectrumView
                         {
                             strip_brush = m_timeStripBarBrush[over_flag];
                         }
-                        e.Graphics.FillRectangle(strip_brush, xPos, 0, m_pixelsPerChunk, 20/*TIMESTRIP_HEIGHT*/);
-                        e.Graphics.FillRectangle(strip_brush, xPos, this.Height - 20/*TIMESTRIP_HEIGHT*/, m_pixelsPerChunk, 20/*TIMESTRIP_HEIGHT*/);
+                        e.Graphics.FillRectangle(strip_brush, xPos, 0, m_pixelsPerChunk, TOP_MARGIN);
+                        e.Graphics.FillRectangle(strip_brush, xPos, this.Height - BOTTOM_MARGIN, m_pixelsPerChunk, BOTTOM_MARGIN);
                     }
                     xPos += m_pixelsPerChunk;
                 }
@@ -1656,7 +1656,7 @@ namespace VisualSpectrumView
                     {
                         break;
                     }
-                    int yPos = this.Height - 20 - 1;
+                    int yPos = this.Height - BOTTOM_MARGIN - 1;
                     for (int freq_index = 0; freq_index < m_fftWindowWidth / 2 && yPos > 0; freq_index++, yPos--)
                     {
                         bg.FillRectangle(m_freqBrushes[chunk[freq_index]], xPos, yPos, m_pixelsPerChunk, 1);
@@ -1682,8 +1682,8 @@ namespace VisualSpectrumView
                     {
                         strip_brush = m_timeStripBarBrush[over_flag];
                     }
-                    bg.FillRectangle(strip_brush, xPos, 0, m_pixelsPerChunk, 20/*TIMESTRIP_HEIGHT*/);
-                    bg.FillRectangle(strip_brush, xPos, this.Height - 20/*TIMESTRIP_HEIGHT*/, m_pixelsPerChunk, 20/*TIMESTRIP_HEIGHT*/);
+                    bg.FillRectangle(strip_brush, xPos, 0, m_pixelsPerChunk, TOP_MARGIN);
+                    bg.FillRectangle(strip_brush, xPos, this.Height - BOTTOM_MARGIN, m_pixelsPerChunk, BOTTOM_MARGIN);
                     xPos += m_pixelsPerChunk;
                 }
             }
@@ -1933,7 +1933,7 @@ namespace VisualSpectrumView
 			{
 				return;
 			}
-			if (e.Y < 20 || e.Y >= 20 + m_pixelsPerBinBar * (m_fftWindowWidth / 2) + 20)
+			if (e.Y < TOP_MARGIN || e.Y >= TOP_MARGIN + m_pixelsPerBinBar * (m_fftWindowWidth / 2) + BOTTOM_MARGIN)
 			{
 				return;
 			}
@@ -1947,7 +1947,7 @@ namespace VisualSpectrumView
 			{
 				BirdTag hot = null;
 				int currentChunkId = Math.Abs(m_mouseX) / m_pixelsPerChunk;
-				int currentBinId = (m_fftWindowWidth / 2) - ((m_mouseY - 20) / m_pixelsPerBinBar);
+				int currentBinId = (m_fftWindowWidth / 2) - ((m_mouseY - TOP_MARGIN) / m_pixelsPerBinBar);
 				if (currentChunkId < m_totalChunks)
 				{
 					this.MouseMoveEvent(this, currentChunkId, currentBinId);
@@ -2362,7 +2362,7 @@ namespace VisualSpectrumView
 				{
 					break;
 				}
-				int yPos = this.Height - 20/*SCROLLERHEIGHT*/ - 1;
+				int yPos = this.Height - BOTTOM_MARGIN - 1;
 				for (int freq_index = 0; freq_index < m_fftWindowWidth/2 && yPos > 0; freq_index++, yPos--)
 				{
 					g.FillRectangle(m_freqBrushes[chunk[freq_index]], xPos, yPos - 1, m_pixelsPerChunk, 1);
