@@ -202,7 +202,7 @@ namespace VisualSpectrumView
 		/// <returns></returns>
         private bool PeriodSectionCanMarkFromPos(int x, out int startChunkId)
 		{
-            int currentChunkId = (int)(x / m_pixelsPerChunk);                        /* current chunk id in the visible windows */
+            int currentChunkId = x / m_pixelsPerChunk;                        /* current chunk id in the visible windows */
             int currentTimeSecond = (int)(m_timeScaleStartSeconds + currentChunkId/m_chunksPerSecond); /* current chunk position in seconds, including the offset in file name */
             int startingTimeSecond = 0;
             int secondOfs = currentTimeSecond + startingTimeSecond - (int)m_timeScaleStartSeconds;			/* time position offset in time-of-day */
@@ -231,7 +231,7 @@ namespace VisualSpectrumView
 		/// <param name="x"></param>
 		private bool PeriodSectionDeleteCurrentPos(int x)
 		{
-            double timePos = ((int)(x / m_pixelsPerChunk)) / m_chunksPerSecond;
+            double timePos = (x / m_pixelsPerChunk) / m_chunksPerSecond;
 			bool found = false;
 			foreach (PeriodSection ps in m_colPeriods)
 			{
@@ -589,7 +589,7 @@ namespace VisualSpectrumView
 			Collection<BirdTagData> tagsData = new Collection<BirdTagData>();
 			foreach (BirdTag bt in tags)
 			{
-				tagsData.Add((BirdTagData)bt);
+				tagsData.Add(bt);
 			}
 			return tagsData;
 		}
@@ -647,10 +647,10 @@ namespace VisualSpectrumView
                     {
                         BirdTag bt = new BirdTag();
                         bt.Code = tag.Code;
-                        bt.Duration = (double)tag.DurationSamples / (double)record.SampleRate;
+                        bt.Duration = (double)tag.DurationSamples / record.SampleRate;
                         bt.FreqHigh = tag.FreqHigh;
                         bt.FreqLow = tag.FreqLow;
-                        bt.TimeSecond = absoluteStartTime + (double)tag.OffsetSamples/(double)record.SampleRate;
+                        bt.TimeSecond = absoluteStartTime + (double)tag.OffsetSamples/record.SampleRate;
                         bt.TagIdx = tagId;
                         tag.TagIdx = tagId;
                         tagId++;
@@ -669,7 +669,7 @@ namespace VisualSpectrumView
 							bt.Text = bi.Name;
 						}
                         originSample += tag.TotalSamples + tag.SilenceSamples;
-                        absoluteStartTime = (double)originSample / (double)record.SampleRate;
+                        absoluteStartTime = (double)originSample / record.SampleRate;
                     }
 				}
 				TagSortTagList();
@@ -1185,7 +1185,7 @@ namespace VisualSpectrumView
             {
                 foreach (ExportWaveBirdTag tag in record.Tags)
                 {
-                    double absoluteStartTime = (double)(totalOffsetSamples + tag.TotalSamples) / (double)record.SampleRate;
+                    double absoluteStartTime = (double)(totalOffsetSamples + tag.TotalSamples) / record.SampleRate;
                     int rectX = (int)(pixelsPerSample * absoluteStartTime);
                     int rectWidth = (int)(tag.SilenceSamples*pixelsPerSample/record.SampleRate);
                     Rectangle pr = new Rectangle(rectX, 0, rectWidth, this.Height);
@@ -1196,9 +1196,9 @@ namespace VisualSpectrumView
                         Util.MiscHelper.ExtractStartTimeFromFileName(record.RecordWaveFileName, out ss, out rt);
                         string tagInfo = "Record file: " + record.RecordWaveFileName ;
                         tagInfo+= ", Offset: " + Util.MiscHelper.FormatTimeSecond(ss + tag.OriginTimeSecond);
-                        e.Graphics.DrawString(tagInfo, m_waveLibTagInfoFont, m_waveLibTagInfoTextBrush, (float)rectX + 1, (float)21, m_waveLibTagInfoTextFormat);
+                        e.Graphics.DrawString(tagInfo, m_waveLibTagInfoFont, m_waveLibTagInfoTextBrush, (float)rectX + 1, 21, m_waveLibTagInfoTextFormat);
                         tagInfo = String.Format("Operator: {0}, Reviewer: {1}", (record.Operator != null && record.Operator.Length > 0) ? record.Operator : "NONE", (record.Reviewer != null && record.Reviewer.Length > 0) ? record.Reviewer : "NONE");
-                        e.Graphics.DrawString(tagInfo, m_waveLibTagInfoFont, m_waveLibTagInfoTextBrush, (float)rectX + 12, (float)21, m_waveLibTagInfoTextFormat);
+                        e.Graphics.DrawString(tagInfo, m_waveLibTagInfoFont, m_waveLibTagInfoTextBrush, (float)rectX + 12, 21, m_waveLibTagInfoTextFormat);
                     }
                     totalOffsetSamples += tag.TotalSamples + tag.SilenceSamples;
                 }
@@ -1296,7 +1296,7 @@ namespace VisualSpectrumView
 				return;
 			}
 			int secondsX = 0;
-			double beginSecond = ((double)m_startChunkId) / m_chunksPerSecond + m_timeScaleStartSeconds; /* in seconds */
+			double beginSecond = m_startChunkId / m_chunksPerSecond + m_timeScaleStartSeconds; /* in seconds */
 			double pixelsPerSecond = m_chunksPerSecond * m_pixelsPerChunk;	/* pixels per chunk * chunks per second = pixels per second */
 			int seconds = (int)beginSecond;
 			if (seconds % m_timeLineIntervalSeconds != 0)
@@ -1314,7 +1314,7 @@ namespace VisualSpectrumView
 				{
 					TimeSpan ts = new TimeSpan(0, 0, seconds);
 					string timeStr = ts.ToString();
-					e.Graphics.DrawString(timeStr, m_timeTextFont, m_timeTextBrush, (float)(secondsX), (float)(this.Height - (timeStr.Length * 7 + BOTTOM_MARGIN + 1)), m_timeTextFormat);
+					e.Graphics.DrawString(timeStr, m_timeTextFont, m_timeTextBrush, secondsX, this.Height - (timeStr.Length * 7 + BOTTOM_MARGIN + 1), m_timeTextFormat);
 					e.Graphics.DrawLine(m_timeLinePen, secondsX, TOP_MARGIN, secondsX, this.Height - BOTTOM_MARGIN - 1);
 				}
 				seconds += m_timeLineIntervalSeconds;
@@ -1347,7 +1347,7 @@ namespace VisualSpectrumView
 				return 0.0;
 			}
 			double pixelsPerSecond = m_chunksPerSecond * m_pixelsPerChunk;
-			return ((double)x) / pixelsPerSecond;
+			return x / pixelsPerSecond;
 		}
 		#endregion
 		#region zooming display
@@ -1696,7 +1696,7 @@ namespace VisualSpectrumView
 		private Pen m_posMarkPen = new Pen(Color.FromArgb(128, Color.Red));
 		private void DrawPosMark(PaintEventArgs e)
 		{
-			double visualStartSecond = ((double)m_startChunkId) / m_chunksPerSecond;
+			double visualStartSecond = m_startChunkId / m_chunksPerSecond;
 			double pixelsPerSecond = m_chunksPerSecond * m_pixelsPerChunk;
 			int markX = (int)((m_posMarkTimeSecond - visualStartSecond) * pixelsPerSecond);
 			if (ClipWithin(e, markX, 2))
@@ -1713,7 +1713,7 @@ namespace VisualSpectrumView
 			}
 			set
 			{
-				double visualStartSecond = ((double)m_startChunkId) / m_chunksPerSecond;
+				double visualStartSecond = m_startChunkId / m_chunksPerSecond;
 				double pixelsPerSecond = m_chunksPerSecond * m_pixelsPerChunk;
 				//old pos
 				double oldSecond = m_posMarkTimeSecond;
@@ -2098,7 +2098,7 @@ namespace VisualSpectrumView
 		{
 			if (m_fft.Inited)
 			{
-				return (float)m_fft.SampleRate / (float)m_fft.Window;
+				return (float)m_fft.SampleRate / m_fft.Window;
 			}
 			return 0;
 		}
