@@ -126,7 +126,7 @@ namespace VisualSpectrumView
 					m_periodTbl[j] |= BIT_SHADOW;
 				}
 			}
-			m_periodDefined = m_colPeriods.Count > 0 ? true : false;
+			m_periodDefined = m_colPeriods.Count > 0;
 		}
 
 		/// <summary>
@@ -204,8 +204,7 @@ namespace VisualSpectrumView
 		{
             int currentChunkId = x / m_pixelsPerChunk;                        /* current chunk id in the visible windows */
             int currentTimeSecond = (int)(m_timeScaleStartSeconds + currentChunkId/m_chunksPerSecond); /* current chunk position in seconds, including the offset in file name */
-            int startingTimeSecond = 0;
-            int secondOfs = currentTimeSecond + startingTimeSecond - (int)m_timeScaleStartSeconds;			/* time position offset in time-of-day */
+            int secondOfs = currentTimeSecond - (int)m_timeScaleStartSeconds;			/* time position offset in time-of-day */
             startChunkId = (int)(secondOfs * m_chunksPerSecond);
 			return !PeriodSectionCheckInShadow(secondOfs);
 		}
@@ -893,7 +892,7 @@ namespace VisualSpectrumView
                         pr.Y = t.GetTagRect().Y + 2;
                         e.Graphics.DrawImage(Resources.cross, pr);
                     }
-					e.Graphics.DrawString(t.Text + string.Format("{0} ({1}/{2})", dictIndex[t.Text] < 10 && dictTotal[t.Text] < 10 ? "" : "", dictIndex[t.Text], dictTotal[t.Text]), m_tagFont, m_tagTextBrush, t.GetTextRect().X, t.GetTextRect().Y);
+					e.Graphics.DrawString(t.Text + string.Format(" ({0}/{1})", dictIndex[t.Text], dictTotal[t.Text]), m_tagFont, m_tagTextBrush, t.GetTextRect().X, t.GetTextRect().Y);
                 }
 			}
 		}
@@ -1034,8 +1033,7 @@ namespace VisualSpectrumView
 			{
 				if (t.GetTagRect().Contains(x, y))
 				{
-					BirdTag hot = t;
-					return hot;
+					return t;
 				}
 			}
 			return null;
@@ -1112,7 +1110,6 @@ namespace VisualSpectrumView
 		void TagUpdateResizingTag(MouseEventArgs e)
 		{
 			Rectangle oldRect = m_tagOnTheMove.GetOutRect();
-			Rectangle oldR = new Rectangle(oldRect.X, oldRect.Y, oldRect.Width, oldRect.Height);
 			Rectangle oldVr = m_tagOnTheMove.GetVRect();
 			Rectangle newVr = new Rectangle();
 			newVr.X = oldVr.X;
@@ -1120,10 +1117,10 @@ namespace VisualSpectrumView
 			newVr.Width = e.X + m_tagShape.X - m_tagDragMouseStart.X;
 			newVr.Height = e.Y + m_tagShape.Y - m_tagDragMouseStart.Y;
 			Rectangle r2 = new Rectangle();
-			r2.X = oldR.X;
-			r2.Y = oldR.Y;
-			r2.Width = oldR.Width + (newVr.Width - oldVr.Width);
-			r2.Height = oldR.Height + (newVr.Height - oldVr.Height);
+			r2.X = oldRect.X;
+			r2.Y = oldRect.Y;
+			r2.Width = oldRect.Width + (newVr.Width - oldVr.Width);
+			r2.Height = oldRect.Height + (newVr.Height - oldVr.Height);
 			if (this.Cursor != Cursors.SizeNWSE)
 			{
 				this.Cursor = Cursors.SizeNWSE;
@@ -1131,7 +1128,7 @@ namespace VisualSpectrumView
 			if ((newVr.Width > 0) && (newVr.Height > 0))
 			{
 				TagUpdateSize(m_tagOnTheMove, newVr);
-				this.Invalidate(Rectangle.Union(oldR, r2));
+				this.Invalidate(Rectangle.Union(oldRect, r2));
 			}
 		}
 
@@ -1847,11 +1844,11 @@ namespace VisualSpectrumView
                 if (!TagLocked)
                 {
                     BirdTag hot = TagGetAt(this.m_mouseX, this.m_mouseY);
-                    bool tagFound = (hot == null) ? false : true;
+                    bool tagFound = hot != null;
                     MouseClickEvent(sender, -1);
                     m_tagSelected = hot;
-                    toolStripMenuItemDelete.Enabled = tagFound ? hot.Selected : false;
-                    toolStripMenuItemEditTag.Enabled = tagFound ? hot.Selected : false;
+                    toolStripMenuItemDelete.Enabled = tagFound && hot.Selected;
+                    toolStripMenuItemEditTag.Enabled = tagFound && hot.Selected;
                     toolStripMenuItemCreateTag.Enabled = !tagFound;
                     int m_hotChunkId = m_mouseX / m_pixelsPerChunk;
                     if (m_periodTbl != null && m_periodTbl.Length == m_totalChunks)
