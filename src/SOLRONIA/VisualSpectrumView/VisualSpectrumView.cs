@@ -804,7 +804,7 @@ namespace VisualSpectrumView
 				if (m_tagMarkStartPoint.X >= 0)
 				{
 					Rectangle r = UtilMakeRectFromPoints(m_tagMarkStartPoint, m_tagMarkEndPoint);
-					e.Graphics.FillRectangle(m_tagSelectedBrash, r);
+					e.Graphics.FillRectangle(m_tagSelectedBrush, r);
 					r.Width--;
 					r.Height--;
 					e.Graphics.DrawRectangle(m_tagMarkingOutRectPen, r);
@@ -812,16 +812,16 @@ namespace VisualSpectrumView
 			}
 		}
 
-		SolidBrush m_tagSelectedBrash = new SolidBrush(Color.FromArgb(128, Color.LightGray));
+		SolidBrush m_tagSelectedBrush = new SolidBrush(Color.FromArgb(128, Color.LightGray));
 		SolidBrush m_tagPlayBarBrush = new SolidBrush(Color.FromArgb(30, Color.DarkMagenta));
-		SolidBrush m_tagBrash = new SolidBrush(Color.FromArgb(64, Color.LightGray));
+		SolidBrush m_tagBrush = new SolidBrush(Color.FromArgb(64, Color.LightGray));
 		Font m_tagFont = new Font("Arial", 8, FontStyle.Bold);
 		SolidBrush m_tagTextBrush = new SolidBrush(Color.Yellow);
 		StringFormat m_tagFormat = new StringFormat();
 		
 		Pen m_tagOutRectPen = new Pen(Color.FromArgb(128, Color.GhostWhite));
 		Pen m_tagMarkingOutRectPen = new Pen(Color.FromArgb(128, Color.OrangeRed));
-		SolidBrush m_tagDragBrash = new SolidBrush(Color.FromArgb(128, Color.Yellow));
+		SolidBrush m_tagDragBrush = new SolidBrush(Color.FromArgb(128, Color.Yellow));
         SolidBrush m_waveLibTagInfoTextBrush = new SolidBrush(Color.FromArgb(255, Color.Black));
         Font m_waveLibTagInfoFont = new Font("Arial", 8, FontStyle.Regular);
         StringFormat m_waveLibTagInfoTextFormat = new StringFormat(StringFormatFlags.DirectionVertical);
@@ -867,12 +867,12 @@ namespace VisualSpectrumView
 						r.Height -= 1;
 						if (t.Selected)
 						{
-							e.Graphics.FillRectangle(m_tagSelectedBrash, r);
-							e.Graphics.FillEllipse(m_tagDragBrash, t.GetDragRect());
+							e.Graphics.FillRectangle(m_tagSelectedBrush, r);
+							e.Graphics.FillEllipse(m_tagDragBrush, t.GetDragRect());
 						}
 						else
 						{
-							e.Graphics.FillRectangle(m_tagBrash, r);
+							e.Graphics.FillRectangle(m_tagBrush, r);
 						}
 					}
 					Point pr = new Point();
@@ -1850,10 +1850,10 @@ namespace VisualSpectrumView
                     toolStripMenuItemDelete.Enabled = tagFound && hot.Selected;
                     toolStripMenuItemEditTag.Enabled = tagFound && hot.Selected;
                     toolStripMenuItemCreateTag.Enabled = !tagFound;
-                    int m_hotChunkId = m_mouseX / m_pixelsPerChunk;
+                    int hotChunkId = m_mouseX / m_pixelsPerChunk;
                     if (m_periodTbl != null && m_periodTbl.Length == m_totalChunks)
                     {
-                        delete5MinPeriodToolStripMenuItem.Enabled = ((m_periodTbl[m_hotChunkId] & BIT_PERIOD) != 0);
+                        delete5MinPeriodToolStripMenuItem.Enabled = ((m_periodTbl[hotChunkId] & BIT_PERIOD) != 0);
                         mark5MinPeriodToolStripMenuItem.Enabled = PeriodSectionCanMarkFromPos(m_mouseX, out m_periodStartMarkChunkId);
                     }
                     else
